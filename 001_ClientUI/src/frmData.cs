@@ -16,6 +16,7 @@ using NPOI.HPSF;
 using NPOI.HSSF.UserModel;
 using NPOI.HSSF.Util;
 using NPOI.SS.UserModel;
+using Row = NPOI.SS.UserModel.IRow;
 
 namespace ClientUI
 {
@@ -943,7 +944,7 @@ namespace ClientUI
 
             HSSFFont pFont1 = (HSSFFont)pWorkBook.CreateFont();
             pFont1.IsItalic = true;
-            pFont1.Underline = HSSFFont.U_SINGLE;
+            pFont1.Underline = FontUnderlineType.Single;
             pFont1.FontHeightInPoints = (short)10;
 
             HSSFCellStyle pStyle = (HSSFCellStyle)pWorkBook.CreateCellStyle();
@@ -1888,7 +1889,7 @@ namespace ClientUI
 
             HSSFFont pFont1 = (HSSFFont)pWorkBook.CreateFont();
             pFont1.IsItalic = true;
-            pFont1.Underline = HSSFFont.U_SINGLE;
+            pFont1.Underline = FontUnderlineType.Single;
             pFont1.FontHeightInPoints = 10;
 
             HSSFCellStyle pStyle = (HSSFCellStyle)pWorkBook.CreateCellStyle();
@@ -2279,7 +2280,7 @@ namespace ClientUI
 
             HSSFFont pFont1 = (HSSFFont)pWorkBook.CreateFont();
             pFont1.IsItalic = true;
-            pFont1.Underline = HSSFFont.U_SINGLE;
+            pFont1.Underline = FontUnderlineType.Single;
             pFont1.FontHeightInPoints = 10;
 
             HSSFCellStyle pStyle = (HSSFCellStyle)pWorkBook.CreateCellStyle();

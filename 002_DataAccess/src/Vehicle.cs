@@ -1,5 +1,4 @@
 using System;
-using CCM;
 
 namespace DataAccess
 {
