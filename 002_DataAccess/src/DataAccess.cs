@@ -28,7 +28,8 @@ namespace DataAccess
             CCMData ds = DataHandler.dsCCM;
             CCMData.GlobalParRow[] rowArray = (CCMData.GlobalParRow[]) ds.GlobalPar.Select();
             // If several GlobalPar rows exist, the last non-null row wins. If there are none,
-            // every field keeps its default and DRx stays null.
+            // every field keeps its default and DRx stays all zero until File > Open fills it.
+            _DRx = new double[0x25];
             foreach (CCMData.GlobalParRow row2 in rowArray)
             {
                 if (row2 != null)
@@ -42,7 +43,6 @@ namespace DataAccess
                     _numCycles = 1;
                     // Slots 1..36 are filled and slot 0 is left at 0, so callers index DRx by year
                     // starting at 1.
-                    _DRx = new double[0x25];
                     for (int i = 1; i < DRx.Length; i++)
                     {
                         // This is a mid-year discount factor: half a year's rate over full
