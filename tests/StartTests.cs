@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("Sample")]
     public class StartTests
     {
         [Fact]
