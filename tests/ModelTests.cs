@@ -11,8 +11,7 @@ namespace Tests
     {
         public ModelTests()
         {
-            using (ClientUI.frmData form = new ClientUI.frmData())
-                Sample.Call(form, "BuildDataSet", Sample.File);
+            Sample.Open();
         }
 
         [Fact]

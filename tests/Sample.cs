@@ -20,14 +20,20 @@ namespace Tests
     {
         public SampleFixture()
         {
-            using (frmData form = new frmData())
-                Sample.Call(form, "BuildDataSet", Sample.File);
+            Sample.Open();
         }
     }
 
     public static class Sample
     {
         public static readonly string File = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Input", "Sample.xls");
+
+        /// <summary>Loads the sample through frmData.BuildDataSet, as File > Open does.</summary>
+        public static void Open()
+        {
+            using (frmData form = new frmData())
+                Call(form, "BuildDataSet", File);
+        }
 
         /// <summary>Calls one of frmData's private methods, as its menu and picture do.</summary>
         public static void Call(frmData form, string method, params object[] args)
