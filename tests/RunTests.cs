@@ -49,5 +49,26 @@ namespace Tests
                     foreach (ICell cell in row.Where(c => c.CellType == CellType.Numeric))
                         Assert.False(double.IsNaN(cell.NumericCellValue) || double.IsInfinity(cell.NumericCellValue));
         }
+
+        [Fact]
+        public void SimulationWritesTheElasticityMatrixOfFewerThan200Vehicles()
+        {
+            string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            using (frmData form = new frmData())
+            {
+                Sample.Set(form, "scenarioName", GlobalPar.ScenarioName);
+                Sample.Set(form, "outputPath", output + "\\");
+                Sample.Call(form, "Simulation");
+            }
+
+            HSSFWorkbook workbook;
+            using (FileStream stream = File.OpenRead(Path.Combine(output, "Simulation_Output_Sample.xls")))
+                workbook = new HSSFWorkbook(stream);
+            ISheet sheet = workbook.GetSheet("Simulation Output");
+            // A row a vehicle, each with its vehicle ID and then ten matrix columns.
+            Assert.Equal(10, sheet.LastRowNum);
+            Assert.Equal(110, sheet.GetRow(10).GetCell(10).NumericCellValue);
+            Assert.Equal(21, sheet.GetRow(10).LastCellNum);
+        }
     }
 }

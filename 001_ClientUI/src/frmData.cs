@@ -1927,7 +1927,7 @@ namespace ClientUI
             row0.CreateCell(iCols++).SetCellValue("vehicle ID");
 
             // Exactly 200 numbered columns are written whatever the vehicle count. The read below
-            // reaches column 200 of the matrix, whose width is vehicle count + 1.
+            // stops at the vehicle count, the matrix's last column, when that is under 200.
             for (int i = 1; i <= 200; i++)
             {
                 pSheet.SetColumnWidth(iCols, 2048);
@@ -1962,7 +1962,7 @@ namespace ClientUI
 
                 row.CreateCell(iCols++).SetCellValue(pVeh.VehId);
 
-                for (int col = 1; col <= 200; col++)
+                for (int col = 1; col <= Math.Min(200, thisFifthLevel.Count); col++)
                 {
 
                     var celPrice1 = row.CreateCell(iCols++);
