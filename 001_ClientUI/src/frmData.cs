@@ -421,10 +421,10 @@ namespace ClientUI
                 int iPos = InputFile.LastIndexOf(@"\") + 1;
                 inputPath = InputFile.Substring(0, iPos);
             }
+            else
+                return;
             ofdD.RestoreDirectory = true;
 
-            // InputFile is not cleared when the dialog is cancelled. Cancelling after an earlier
-            // successful open reloads and redisplays that earlier file.
             if (InputFile.Length > 0)
             {
                 System.Windows.Forms.Application.DoEvents();
@@ -491,8 +491,8 @@ namespace ClientUI
         }
 
         /// <summary>
-        /// This applies one stylesheet to the saved XML. A missing stylesheet shows a message; a
-        /// stylesheet error is dropped with no message, and no output file is written.
+        /// This applies one stylesheet to the saved XML. A missing stylesheet or a stylesheet error
+        /// shows a message, and no output file is written.
         /// </summary>
         private void TransformXml(string xmlFile, string xslFile, string outFile)
         {
@@ -507,9 +507,9 @@ namespace ClientUI
             {
                 MessageBox.Show(xslFile + " was not found!", this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            catch(XsltException)
+            catch(XsltException ex)
             {
-                
+                MessageBox.Show(ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
@@ -573,7 +573,8 @@ namespace ClientUI
         {
             // The shared dataset is cleared first so a second open does not add rows on top of the
             // previous scenario. Each loader reads the same workbook. The order is kept because
-            // later tables may be checked against earlier ones.
+            // later tables may be checked against earlier ones. A failed load clears it again, so
+            // no run can start on part of a workbook.
             DataHandler.dsCCM.Clear();
             DataHandler dh = new DataHandler();
             try
@@ -594,15 +595,18 @@ namespace ClientUI
             }
             catch (InvalidFileException ex)
             {
+                DataHandler.dsCCM.Clear();
                 MessageBox.Show(ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             catch (InvalidConstraintException ex)
             {
+                DataHandler.dsCCM.Clear();
                 MessageBox.Show(ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             catch (OleDbException)
             {
+                DataHandler.dsCCM.Clear();
                 MessageBox.Show("Invalid Input File!", this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -626,8 +630,7 @@ namespace ClientUI
             {
                 grdV.Columns[i].Visible = false;
             }
-            // Selecting row 0 throws when the table is empty. This runs before the Vehicle
-            // row-count check in mnuFOpen_Click.
+            // With an empty table, row 0 is the grid's new-row line, so this does not throw.
             grdV.Rows[0].Selected = true;
 
         }
