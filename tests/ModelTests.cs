@@ -96,6 +96,14 @@ namespace Tests
         }
 
         [Fact]
+        public void AnUnknownIdGivesANodeWithNoChildren()
+        {
+            Assert.Equal(0, new Lev0("Hold").ItemCount);
+            Assert.Equal(0, new Lev2("Coupe").ItemCount);
+            Assert.Equal(0, new VehClass(99).ItemCount);
+        }
+
+        [Fact]
         public void RootBuyShareIsCalibratedAgainstNoBuy()
         {
             Root root = new Root();

@@ -160,7 +160,7 @@ namespace DataAccess
             else
             {
                 // Logged before throwing so the unrecognized fuel type appears in the trace.
-                Common.TraceLogger.l.TraceError("\r\tERROR: Unrecognized Fuel Type \"" + type.ToString() + "\" in GetByType\r");
+                Common.TraceLogger.l.TraceError("\r\tERROR: Unrecognized Fuel Type \"" + type + "\" in GetByType\r");
                 throw new InvalidFileException("Invalid fuel file.");
             }
         }
@@ -404,9 +404,8 @@ namespace DataAccess
             {
                 this._name = name;
             }
-            // GetVehicleRows is called on row even when the lookup returned null, and Name is only
-            // set when the row exists.
-            CCMData.VehicleRow[] rowArray = row.GetVehicleRows();
+            // An unknown name leaves Name unset and gives a manufacturer with no vehicles.
+            CCMData.VehicleRow[] rowArray = row != null ? row.GetVehicleRows() : new CCMData.VehicleRow[0];
             foreach (CCMData.VehicleRow row2 in rowArray)
             {
                 // Each child is reloaded through Vehicle.GetById, so ChildVehicles follows the

@@ -83,7 +83,7 @@ namespace DataAccess
             //Constract Children
             //9. Children are selected from the master database____
             //______________________________________________________
-            CCMData.Lev1Row[] myLev1Rows = rowLev0.GetLev1Rows();
+            CCMData.Lev1Row[] myLev1Rows = rowLev0 != null ? rowLev0.GetLev1Rows() : new CCMData.Lev1Row[0];
             // A child whose row has no children would make ChildLev2.First() throw in the
             // calibration steps below.
             foreach (CCMData.Lev1Row r in myLev1Rows)

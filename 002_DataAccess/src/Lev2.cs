@@ -73,7 +73,7 @@ namespace DataAccess
                 this._lev1Id = item.Lev1Id;
             }
 
-            foreach (CCMData.VehClassRow vc_item in item.GetVehClassRows())
+            foreach (CCMData.VehClassRow vc_item in item != null ? item.GetVehClassRows() : new CCMData.VehClassRow[0])
             {
                 VehClass ve = new VehClass(vc_item.ClassId);
                 // Only classes with a positive ItemCount are kept, so every later sum, First() and

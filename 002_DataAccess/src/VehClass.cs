@@ -66,8 +66,8 @@ namespace DataAccess
 
         public VehClass(int classId)
         {
-            // The class row must exist and its vehicles must already be loaded, because the child
-            // list is built from the related Vehicle rows.
+            // The vehicles must already be loaded, because the child list is built from the
+            // related Vehicle rows. An unknown id gives a class with no vehicles.
             CCMData.VehClassRow drow = DataHandler.dsCCM.VehClass.FindByClassId(classId);
 
             if (drow != null)
@@ -79,7 +79,7 @@ namespace DataAccess
                 _lev2Id = drow.Lev2Id;
             }
 
-            CCMData.VehicleRow[] drowsChild = drow.GetVehicleRows();
+            CCMData.VehicleRow[] drowsChild = drow != null ? drow.GetVehicleRows() : new CCMData.VehicleRow[0];
 
             Vehicle veh;
             foreach (CCMData.VehicleRow r in drowsChild)
