@@ -56,6 +56,7 @@ namespace Tests
             string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             using (frmData form = new frmData())
             {
+                Sample.Call(form, "BuildDataSet", Sample.File);
                 Sample.Set(form, "scenarioName", GlobalPar.ScenarioName);
                 Sample.Set(form, "outputPath", output + "\\");
                 Sample.Call(form, "Simulation");
