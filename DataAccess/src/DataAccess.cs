@@ -29,15 +29,15 @@ namespace DataAccess
             CCMData.GlobalParRow[] rowArray = (CCMData.GlobalParRow[]) ds.GlobalPar.Select();
             // If several GlobalPar rows exist, the last non-null row wins. If there are none,
             // every field keeps its default and DRx stays all zero until File > Open fills it.
-            _DRx = new double[0x25];
-            foreach (CCMData.GlobalParRow row2 in rowArray)
+            _DRx = new double[37];
+            foreach (CCMData.GlobalParRow row in rowArray)
             {
-                if (row2 != null)
+                if (row != null)
                 {
-                    _scenarioName = row2.ScenarioName;
-                    _payPeriod = (int) row2.PayPeriod;
-                    _discountRate = row2.DiscountRate;
-                    _onRoadDiscount = row2.OnRoadDiscount;
+                    _scenarioName = row.ScenarioName;
+                    _payPeriod = (int) row.PayPeriod;
+                    _discountRate = row.DiscountRate;
+                    _onRoadDiscount = row.OnRoadDiscount;
                     // NumCycles is forced to 1 whatever the data holds, and every per-cycle array
                     // elsewhere is sized NumCycles + 1 from this value.
                     _numCycles = 1;
@@ -48,7 +48,7 @@ namespace DataAccess
                         // This is a mid-year discount factor: half a year's rate over full
                         // compounding to year i. At a rate of 0.07, year 1 is 1.035 / 1.07 =
                         // 0.967290.
-                        _DRx[i] = Math.Round((1.0 + (0.5 * DiscountRate)) / Math.Pow(1.0 + DiscountRate, (double) i), 6);
+                        _DRx[i] = Math.Round((1.0 + (0.5 * DiscountRate)) / Math.Pow(1.0 + DiscountRate, i), 6);
                     }
                 }
             }
@@ -143,8 +143,8 @@ namespace DataAccess
                 this._fuelType = type;
                 // double.Parse uses the current culture, so a price string with a different
                 // decimal separator will parse wrongly or throw FormatException.
-                double num = double.Parse(row.PriceYear20) * 1.005;
-                double num2 = double.Parse(row.PriceYear20) * 1.01;
+                double priceYears21To30 = double.Parse(row.PriceYear20) * 1.005;
+                double priceYears31To40 = double.Parse(row.PriceYear20) * 1.01;
                 // Index 0 is a 0.0 placeholder so that Price[n] is year n. Years 1-20 come from
                 // the data, years 21-30 are year 20 plus 0.5%, and years 31-40 are year 20 plus
                 // 1%. At a year-20 price of 3.00 that gives 3.015 and 3.03. Each extension is a
@@ -152,9 +152,9 @@ namespace DataAccess
                 this._price = new double[] { 
                     0.0, double.Parse(row.PriceYear1), double.Parse(row.PriceYear2), double.Parse(row.PriceYear3), double.Parse(row.PriceYear4), double.Parse(row.PriceYear5), double.Parse(row.PriceYear6), double.Parse(row.PriceYear7), double.Parse(row.PriceYear8), double.Parse(row.PriceYear9), 
                     double.Parse(row.PriceYear10), double.Parse(row.PriceYear11), double.Parse(row.PriceYear12), double.Parse(row.PriceYear13), double.Parse(row.PriceYear14), double.Parse(row.PriceYear15), double.Parse(row.PriceYear16), double.Parse(row.PriceYear17), double.Parse(row.PriceYear18), double.Parse(row.PriceYear19), 
-                    double.Parse(row.PriceYear20), num, num, num, num, num, num, num, num, num, 
-                    num, num2, num2, num2, num2, num2, num2, num2, num2, num2, 
-                    num2
+                    double.Parse(row.PriceYear20), priceYears21To30, priceYears21To30, priceYears21To30, priceYears21To30, priceYears21To30, priceYears21To30, priceYears21To30, priceYears21To30, priceYears21To30, 
+                    priceYears21To30, priceYears31To40, priceYears31To40, priceYears31To40, priceYears31To40, priceYears31To40, priceYears31To40, priceYears31To40, priceYears31To40, priceYears31To40, 
+                    priceYears31To40
                  };
             }
             else
@@ -279,36 +279,36 @@ namespace DataAccess
             this._carVMT = new double[rowArray.Length + 1];
             this._truckVMT = new double[rowArray.Length + 1];
             int index = 1;
-            foreach (CCMData.VehicleUseRow row2 in rowArray)
+            foreach (CCMData.VehicleUseRow row in rowArray)
             {
-                double num2 = 0.0;
-                double num3 = 0.0;
-                double num4 = 0.0;
-                double num5 = 0.0;
+                double carMiles = 0.0;
+                double carSurvival = 0.0;
+                double truckMiles = 0.0;
+                double truckSurvival = 0.0;
                 // A blank string is treated as 0, so a row missing either VMT or its SVR
                 // contributes 0 to that vehicle class.
-                if (row2 != null)
+                if (row != null)
                 {
-                    if (!string.IsNullOrEmpty(row2.CarVMT))
+                    if (!string.IsNullOrEmpty(row.CarVMT))
                     {
-                        num2 = double.Parse(row2.CarVMT);
+                        carMiles = double.Parse(row.CarVMT);
                     }
-                    if (!string.IsNullOrEmpty(row2.TruckVMT))
+                    if (!string.IsNullOrEmpty(row.TruckVMT))
                     {
-                        num4 = double.Parse(row2.TruckVMT);
+                        truckMiles = double.Parse(row.TruckVMT);
                     }
-                    if (!string.IsNullOrEmpty(row2.CarSVR))
+                    if (!string.IsNullOrEmpty(row.CarSVR))
                     {
-                        num3 = double.Parse(row2.CarSVR);
+                        carSurvival = double.Parse(row.CarSVR);
                     }
-                    if (!string.IsNullOrEmpty(row2.TruckSVR))
+                    if (!string.IsNullOrEmpty(row.TruckSVR))
                     {
-                        num5 = double.Parse(row2.TruckSVR);
+                        truckSurvival = double.Parse(row.TruckSVR);
                     }
                     // Each slot is the VMT scaled by its matching SVR value. For example, 12000 *
                     // 0.95 = 11400.
-                    this._carVMT[index] = num2 * num3;
-                    this._truckVMT[index] = num4 * num5;
+                    this._carVMT[index] = carMiles * carSurvival;
+                    this._truckVMT[index] = truckMiles * truckSurvival;
                     index++;
                 }
             }
@@ -406,13 +406,13 @@ namespace DataAccess
             }
             // An unknown name leaves Name unset and gives a manufacturer with no vehicles.
             CCMData.VehicleRow[] rowArray = row != null ? row.GetVehicleRows() : new CCMData.VehicleRow[0];
-            foreach (CCMData.VehicleRow row2 in rowArray)
+            foreach (CCMData.VehicleRow vehicleRow in rowArray)
             {
                 // Each child is reloaded through Vehicle.GetById, so ChildVehicles follows the
                 // order returned by GetVehicleRows.
-                Vehicle item = new Vehicle();
-                item.GetById(row2.VehId);
-                this.ChildVehicles.Add(item);
+                Vehicle vehicle = new Vehicle();
+                vehicle.GetById(vehicleRow.VehId);
+                this.ChildVehicles.Add(vehicle);
             }
         }
 
