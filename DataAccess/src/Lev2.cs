@@ -61,8 +61,7 @@ namespace DataAccess
         /// </summary>
         public Lev2(string id)
         {
-            CCMData.Lev2Row item;
-            item = DataHandler.dsCCM.Lev2.FindByLev2Id(id);
+            CCMData.Lev2Row item = DataHandler.dsCCM.Lev2.FindByLev2Id(id);
             if (item != null)
             {
                 this._lev2Id = id;
@@ -109,7 +108,7 @@ namespace DataAccess
 
                 // The first class is the reference. Its own Constant works out to 0 in every
                 // cycle.
-                VehClass refVeh = this.ChildVehClasses.First();
+                VehClass refClass = this.ChildVehClasses.First();
                 foreach (VehClass ve in this.ChildVehClasses)
                 {
                     for (int cycle = 1; cycle <= GlobalPar.NumCycles; cycle++)
@@ -118,10 +117,10 @@ namespace DataAccess
                         // reference's equal ln(class sales) - ln(reference sales). The exp
                         // utilities therefore keep the baseline sales ratios. A class with zero
                         // baseline sales in a cycle gets ln(0) = -infinity.
-                        ve.Constant[cycle] = (refVeh.PriceSlope /
-                            refVeh.ChildVehicles.First().PriceSlope) *
-                            Math.Log(refVeh.ChildVehicles.Sum(vv => vv.BaselineExpUtility[cycle])) -
-                            Math.Log(refVeh.BaselineSales[cycle]) - (ve.PriceSlope /
+                        ve.Constant[cycle] = (refClass.PriceSlope /
+                            refClass.ChildVehicles.First().PriceSlope) *
+                            Math.Log(refClass.ChildVehicles.Sum(vv => vv.BaselineExpUtility[cycle])) -
+                            Math.Log(refClass.BaselineSales[cycle]) - (ve.PriceSlope /
                             ve.ChildVehicles.First().PriceSlope) *
                             Math.Log(ve.ChildVehicles.Sum(vv => vv.BaselineExpUtility[cycle])) +
                             Math.Log(ve.BaselineSales[cycle]);
@@ -191,15 +190,15 @@ namespace DataAccess
                         ? ve.ChildVehicles.First().PriceSlope
                         : this.Elasticity / (this.MeanPrice * (1 - 1 / ItemCount));
 
-                VehClass refVeh = this.ChildVehClasses.First();
+                VehClass refClass = this.ChildVehClasses.First();
                 foreach (VehClass ve in this.ChildVehClasses)
                 {
                     for (int cycle = 1; cycle <= GlobalPar.NumCycles; cycle++)
                     {
-                        ve.Constant[cycle] = (refVeh.PriceSlope /
-                            refVeh.ChildVehicles.First().PriceSlope) *
-                            Math.Log(refVeh.ChildVehicles.Sum(vv => vv.BaselineExpUtility[cycle])) -
-                            Math.Log(refVeh.BaselineSales[cycle]) - (ve.PriceSlope /
+                        ve.Constant[cycle] = (refClass.PriceSlope /
+                            refClass.ChildVehicles.First().PriceSlope) *
+                            Math.Log(refClass.ChildVehicles.Sum(vv => vv.BaselineExpUtility[cycle])) -
+                            Math.Log(refClass.BaselineSales[cycle]) - (ve.PriceSlope /
                             ve.ChildVehicles.First().PriceSlope) *
                             Math.Log(ve.ChildVehicles.Sum(vv => vv.BaselineExpUtility[cycle])) +
                             Math.Log(ve.BaselineSales[cycle]);

@@ -6,9 +6,9 @@ namespace DataAccess
 { // Begin namespace: DataAccess
   public class Root // Begin class: Root
   { // Begin class scope
-    private double _elasticity; // Local field to hold _elasticity"s value
+    private double _elasticity; // Local field to hold _elasticity's value
     public double MeanPrice;    // Sales-weighted mean price
-    private double[] _marketSize = new double[5]; // Local field to hold _marketSize"s value
+    private double[] _marketSize = new double[5]; // Local field to hold _marketSize's value
     public double ItemCount; // Total number of Lev0 items contained within Root
     public double[] BaselineSales = new double[GlobalPar.NumCycles + 1];
     public double[] BaselineShare_Buy = new double[GlobalPar.NumCycles + 1];
@@ -52,8 +52,7 @@ namespace DataAccess
         _elasticity = root_row.Elasticity;
       }
 
-      var globalpar_table = DataHandler.dsCCM;
-      CCMData.GlobalParRow[] globalpars = (CCMData.GlobalParRow[])globalpar_table.GlobalPar.Select();
+      CCMData.GlobalParRow[] globalpars = (CCMData.GlobalParRow[])DataHandler.dsCCM.GlobalPar.Select();
       foreach (var gp in globalpars)
       {
         if (gp != null)
@@ -74,9 +73,9 @@ namespace DataAccess
       // Assumes the "Root" row was found; root_row is used here without the null check applied
       // above.
       CCMData.Lev0Row[] lev0_rows = root_row.GetLev0Rows();
-      foreach (var lev0_row_ in lev0_rows)
+      foreach (var lev0_row in lev0_rows)
       {
-        var lev0 = new Lev0(lev0_row_.Lev0Id);
+        var lev0 = new Lev0(lev0_row.Lev0Id);
         ChildLev0.Add(lev0);
       }
 
@@ -103,7 +102,7 @@ namespace DataAccess
         {
           mean_price_numerator += lev0.MeanPrice * lev0.BaselineSales[1];
         }
-        MeanPrice = BaselineSales[1] == 0 ? 1.0E-5 : mean_price_numerator / BaselineSales[1];
+        MeanPrice = BaselineSales[1] == 0 ? 0.00001 : mean_price_numerator / BaselineSales[1];
         foreach (Lev0 lev0 in ChildLev0)
         {
           // Slope = elasticity / (mean price * (1 - baseline buy share)) using cycle 1 only, and
@@ -212,7 +211,7 @@ namespace DataAccess
         {
           mean_price_numerator += lev0.MeanPrice * lev0.BaselineSales[1];
         }
-        MeanPrice = BaselineSales[1] == 0 ? 1.0E-5 : mean_price_numerator / BaselineSales[1];
+        MeanPrice = BaselineSales[1] == 0 ? 0.00001 : mean_price_numerator / BaselineSales[1];
 
         //Calculate Price Slope
         foreach (Lev0 lev0 in ChildLev0)

@@ -81,10 +81,9 @@ namespace DataAccess
 
             CCMData.VehicleRow[] drowsChild = drow != null ? drow.GetVehicleRows() : new CCMData.VehicleRow[0];
 
-            Vehicle veh;
             foreach (CCMData.VehicleRow r in drowsChild)
             {
-                veh = new Vehicle();
+                Vehicle veh = new Vehicle();
                 veh.GetById(r.VehId);
                 ChildVehicles.Add(veh);
             }
@@ -97,9 +96,8 @@ namespace DataAccess
             if (ItemCount > 0)
             {
                 double sumPrice = 0;
-                foreach (Vehicle sVeh in ChildVehicles)
+                foreach (Vehicle veh in ChildVehicles)
                 {
-                    veh = sVeh;
                     sumPrice += veh.BaselinePrice[1] * veh.BaselineSales[1];
                 }
                 // Sales-weighted mean price in cycle 1. For example, prices 20000 and 30000 with
@@ -110,9 +108,8 @@ namespace DataAccess
                 // 27,500 and n = 2 give −3 / 13,750 ≈ −0.000218. A class with one vehicle gets a
                 // fixed −0.0001, since the formula would divide by zero there.
                 double slope = ItemCount < 2 ? -.0001 : Elasticity / (MeanPrice * (1 - 1 / ItemCount));
-                foreach (Vehicle sVeh in ChildVehicles)
+                foreach (Vehicle veh in ChildVehicles)
                 {
-                    veh = sVeh;
                     veh.PriceSlope = slope;
                 }
 
@@ -120,9 +117,8 @@ namespace DataAccess
                 // baseline sale for the first vehicle or for any vehicle makes the constants
                 // infinite or NaN.
                 Vehicle first = ChildVehicles.First();
-                foreach (Vehicle sVeh in ChildVehicles)
+                foreach (Vehicle veh in ChildVehicles)
                 {
-                    veh = sVeh;
                     for (int cycle = 1; cycle <= GlobalPar.NumCycles; cycle++)
                     {
                         veh.Constant[cycle] = Math.Log(veh.BaselineSales[cycle] / first.BaselineSales[cycle]);
@@ -137,9 +133,8 @@ namespace DataAccess
                     }
                 }
 
-                foreach (Vehicle sVeh in ChildVehicles)
+                foreach (Vehicle veh in ChildVehicles)
                 {
-                    veh = sVeh;
                     for (int cycle = 1; cycle <= GlobalPar.NumCycles; cycle++)
                     {
                         // Conditional shares are exp(utility) divided by the class total, so
@@ -162,9 +157,8 @@ namespace DataAccess
             // reuses the slope already stored on each vehicle and does not recompute it from the
             // class mean price.
             Vehicle first = ChildVehicles.First();
-            foreach (Vehicle sVeh in ChildVehicles)
+            foreach (Vehicle veh in ChildVehicles)
             {
-                Vehicle veh = sVeh;
                 for (int cycle = 1; cycle <= GlobalPar.NumCycles; cycle++)
                 {
                     veh.Constant[cycle] = Math.Log(veh.BaselineSales[cycle] / first.BaselineSales[cycle]);
@@ -175,9 +169,8 @@ namespace DataAccess
                     veh.ExpUtility[cycle] = Math.Exp(veh.Utility[cycle]);
                 }
             }
-            foreach (Vehicle sVeh in ChildVehicles)
+            foreach (Vehicle veh in ChildVehicles)
             {
-                Vehicle veh = sVeh;
                 for (int cycle = 1; cycle <= GlobalPar.NumCycles; cycle++)
                 {
                     // The same normalisation as in the constructor: the shares within the class
