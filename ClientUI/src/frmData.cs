@@ -399,8 +399,8 @@ namespace ClientUI
 
             // A backslash is appended so that file names can be concatenated directly onto
             // outputPath.
-            outputPath = Properties.Settings.Default.OutputDirectory.ToString() + "\\";
-            lblOutputDir.Text = "Output directory: " + Properties.Settings.Default.OutputDirectory.ToString();
+            outputPath = Properties.Settings.Default.OutputDirectory + "\\";
+            lblOutputDir.Text = "Output directory: " + Properties.Settings.Default.OutputDirectory;
         }
 
         private void mnuFOpen_Click(object sender, EventArgs e)
@@ -432,11 +432,9 @@ namespace ClientUI
 
                 BuildDataSet(InputFile);
 
-                CCMData dsCCM = DataHandler.dsCCM;
-
                 // Each GlobalPar row overwrites the same static fields, so when the sheet holds
                 // several rows the last one wins.
-                foreach (CCMData.GlobalParRow row in (CCMData.GlobalParRow[])dsCCM.GlobalPar.Select())
+                foreach (CCMData.GlobalParRow row in DataHandler.dsCCM.GlobalPar.Select())
                 {
                     if (row != null)
                     {
@@ -533,7 +531,7 @@ namespace ClientUI
         /// </summary>
         private void GenerateOutputFiles()
         {
-            scenarioPath = Properties.Settings.Default.OutputDirectory.ToString() + "\\" + scenarioName + "\\";
+            scenarioPath = Properties.Settings.Default.OutputDirectory + "\\" + scenarioName + "\\";
             xmlFile = scenarioPath + scenarioName + ".xml";
 
             DataHandler.dsCCM.WriteXml(xmlFile, XmlWriteMode.IgnoreSchema);
@@ -660,14 +658,14 @@ namespace ClientUI
 
             if (fb.ShowDialog() == DialogResult.OK)
             {
-                Console.WriteLine(Properties.Settings.Default.OutputDirectory.ToString());
+                Console.WriteLine(Properties.Settings.Default.OutputDirectory);
                 // The new folder is saved to user settings, so it is still in effect on the next
                 // start.
-                Properties.Settings.Default.OutputDirectory = fb.SelectedPath.ToString();
+                Properties.Settings.Default.OutputDirectory = fb.SelectedPath;
                 Properties.Settings.Default.Save();
 
-                outputPath = Properties.Settings.Default.OutputDirectory.ToString() + "\\";
-                lblOutputDir.Text = "Output directory: " + Properties.Settings.Default.OutputDirectory.ToString();
+                outputPath = Properties.Settings.Default.OutputDirectory + "\\";
+                lblOutputDir.Text = "Output directory: " + Properties.Settings.Default.OutputDirectory;
 
             }
 
@@ -948,7 +946,7 @@ namespace ClientUI
             HSSFFont pFont1 = (HSSFFont)pWorkBook.CreateFont();
             pFont1.IsItalic = true;
             pFont1.Underline = FontUnderlineType.Single;
-            pFont1.FontHeightInPoints = (short)10;
+            pFont1.FontHeightInPoints = 10;
 
             HSSFCellStyle pStyle = (HSSFCellStyle)pWorkBook.CreateCellStyle();
             pStyle.SetFont(pFont1);
@@ -990,56 +988,39 @@ namespace ClientUI
             // must write cells in exactly this order.
             for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
             {
-                string c0 = ("baseline price");
-                string b20 = ("baseline mpg");
-                string b21 = ("baseline sales");
-                string b22 = ("baseline share");
-                string b23 = ("baseline revenue");
-
-
-                #region autoside column
+                #region autosize column
                 pSheet.SetColumnWidth(iCols, 4864);
-                row0.CreateCell(iCols++).SetCellValue(c0);
+                row0.CreateCell(iCols++).SetCellValue("baseline price");
                 pSheet.SetColumnWidth(iCols, 4864);
-                row0.CreateCell(iCols++).SetCellValue(b20);
+                row0.CreateCell(iCols++).SetCellValue("baseline mpg");
                 pSheet.SetColumnWidth(iCols, 4864);
-                row0.CreateCell(iCols++).SetCellValue(b21);
+                row0.CreateCell(iCols++).SetCellValue("baseline sales");
                 pSheet.SetColumnWidth(iCols, 4864);
-                row0.CreateCell(iCols++).SetCellValue(b22);
+                row0.CreateCell(iCols++).SetCellValue("baseline share");
                 pSheet.SetColumnWidth(iCols, 5376);
-                row0.CreateCell(iCols++).SetCellValue(b23);
+                row0.CreateCell(iCols++).SetCellValue("baseline revenue");
 
                 #endregion
             }
 
             for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
             {
-                string b;
-                string b1;
-                string b2;
-                b = ("MPG");
-                b1 = ("Incremental Cost");
-                b2 = ("Net price change");
-                string b3 = ("sales");
-                string b4 = ("share");
-                string b5 = ("revenue");
-
                 #region autosize column
                 // The header order here is sales, share, MPG, incremental cost, net price change,
                 // revenue. The data loop writes Sales, Share, MPG, RPE, PriceChange, Revenue in
                 // the same positions.
                 pSheet.SetColumnWidth(iCols, 3328);
-                row0.CreateCell(iCols++).SetCellValue(b3);
+                row0.CreateCell(iCols++).SetCellValue("sales");
                 pSheet.SetColumnWidth(iCols, 3328);
-                row0.CreateCell(iCols++).SetCellValue(b4);
+                row0.CreateCell(iCols++).SetCellValue("share");
                 pSheet.SetColumnWidth(iCols, 3328);
-                row0.CreateCell(iCols++).SetCellValue(b);
+                row0.CreateCell(iCols++).SetCellValue("MPG");
                 pSheet.SetColumnWidth(iCols, 5632);
-                row0.CreateCell(iCols++).SetCellValue(b1);
+                row0.CreateCell(iCols++).SetCellValue("Incremental Cost");
                 pSheet.SetColumnWidth(iCols, 5632);
-                row0.CreateCell(iCols++).SetCellValue(b2);
+                row0.CreateCell(iCols++).SetCellValue("Net price change");
                 pSheet.SetColumnWidth(iCols, 3840);
-                row0.CreateCell(iCols++).SetCellValue(b5);
+                row0.CreateCell(iCols++).SetCellValue("revenue");
 
                 #endregion
 
@@ -1047,9 +1028,8 @@ namespace ClientUI
 
             for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
             {
-                string bb = ("SalesChange");
                 pSheet.SetColumnWidth(iCols, 4864);
-                row0.CreateCell(iCols++).SetCellValue(bb);
+                row0.CreateCell(iCols++).SetCellValue("SalesChange");
             }
 
             row0.CreateCell(iCols++).SetCellValue(" ");
@@ -1079,9 +1059,9 @@ namespace ClientUI
 
                 for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
                 {
-                   var celPrice1 = row.CreateCell(iCols++);
-                   celPrice1.SetCellValue(pVeh.BaselinePrice[i]);
-                   celPrice1.CellStyle = intCellStyle;
+                   var celBaselinePrice = row.CreateCell(iCols++);
+                   celBaselinePrice.SetCellValue(pVeh.BaselinePrice[i]);
+                   celBaselinePrice.CellStyle = intCellStyle;
 
                    var celMpg = row.CreateCell(iCols++);
                    celMpg.SetCellValue(pVeh.BaselineMPG[i]);
@@ -1095,17 +1075,17 @@ namespace ClientUI
                    celShare.SetCellValue(pVeh.BaselineShare[i]);
                    celShare.CellStyle = pctCellStyle;
 
-                   var celPrice5 = row.CreateCell(iCols++);
-                   celPrice5.SetCellValue(pVeh.BaselineRevenue[i]);
-                   celPrice5.CellStyle = intCellStyle;
+                   var celBaselineRevenue = row.CreateCell(iCols++);
+                   celBaselineRevenue.SetCellValue(pVeh.BaselineRevenue[i]);
+                   celBaselineRevenue.CellStyle = intCellStyle;
 
                 }
 
                 for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
                 {
-                    var celPrice2 = row.CreateCell(iCols++);
-                    celPrice2.SetCellValue(pVeh.Sales[i]);
-                    celPrice2.CellStyle = intCellStyle;
+                    var celSales = row.CreateCell(iCols++);
+                    celSales.SetCellValue(pVeh.Sales[i]);
+                    celSales.CellStyle = intCellStyle;
 
                     var celShare0 = row.CreateCell(iCols++);
                     celShare0.SetCellValue(pVeh.Share[i]);
@@ -1115,17 +1095,17 @@ namespace ClientUI
                     celMpg0.SetCellValue(pVeh.MPG[i]);
                     celMpg0.CellStyle = decCellStyle;
 
-                    var celPrice3 = row.CreateCell(iCols++);
-                    celPrice3.SetCellValue(pVeh.RPE[i]);
-                    celPrice3.CellStyle = intCellStyle;
+                    var celRPE = row.CreateCell(iCols++);
+                    celRPE.SetCellValue(pVeh.RPE[i]);
+                    celRPE.CellStyle = intCellStyle;
 
-                    var celImp = row.CreateCell(iCols++);
-                    celImp.SetCellValue(pVeh.PriceChange[i]);
-                    celImp.CellStyle = intCellStyle;
+                    var celPriceChange = row.CreateCell(iCols++);
+                    celPriceChange.SetCellValue(pVeh.PriceChange[i]);
+                    celPriceChange.CellStyle = intCellStyle;
 
-                    var celPrice4 = row.CreateCell(iCols++);
-                    celPrice4.SetCellValue(pVeh.Revenue[i]);
-                    celPrice4.CellStyle = intCellStyle;
+                    var celRevenue = row.CreateCell(iCols++);
+                    celRevenue.SetCellValue(pVeh.Revenue[i]);
+                    celRevenue.CellStyle = intCellStyle;
 
 
 
@@ -1135,9 +1115,9 @@ namespace ClientUI
                 for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
                 {
 
-                    var celPrice5 = row.CreateCell(iCols++);
-                    celPrice5.SetCellValue(pVeh.SalesChange[i]);
-                    celPrice5.CellStyle = pctCellStyle1;
+                    var celSalesChange = row.CreateCell(iCols++);
+                    celSalesChange.SetCellValue(pVeh.SalesChange[i]);
+                    celSalesChange.CellStyle = pctCellStyle1;
                 }
 
                 // An empty cell closes each row, matching the blank header cell after the last
@@ -1174,14 +1154,11 @@ namespace ClientUI
 
             for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
             {
-                var ch = ("baseline");
-                rowh.CreateCell(iCols++).SetCellValue(ch);
+                rowh.CreateCell(iCols++).SetCellValue("baseline");
 
-                ch = ("After OMEGA & Before CVCM");
-                rowh.CreateCell(iCols++).SetCellValue(ch);
+                rowh.CreateCell(iCols++).SetCellValue("After OMEGA & Before CVCM");
 
-                ch = ("After OMEGA & After CVCM");
-                rowh.CreateCell(iCols++).SetCellValue(ch);
+                rowh.CreateCell(iCols++).SetCellValue("After OMEGA & After CVCM");
             }
 
 
@@ -1193,11 +1170,11 @@ namespace ClientUI
             celPerf0.CellStyle = pStyle;
             celPerf0.SetCellValue("Consumer Surplus, Total Sales, Revenue, Fleet MPG and Emissions");
 
-            Row rowElasticity = pAggregateSheet.CreateRow(nR++);
+            Row rowDeltaCS = pAggregateSheet.CreateRow(nR++);
 
             iCols = 0;
 
-            rowElasticity.CreateCell(iCols++).SetCellValue("Consumer Surplus Change Per Veh");
+            rowDeltaCS.CreateCell(iCols++).SetCellValue("Consumer Surplus Change Per Veh");
 
             for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
             {
@@ -1206,9 +1183,9 @@ namespace ClientUI
                 iCols++;
                 iCols++;
 
-                var celElasticity1 = rowElasticity.CreateCell(iCols++);
-                celElasticity1.CellStyle = intCellStyle;
-                celElasticity1.SetCellValue(thisRoot.DeltaCS2[i]);
+                var celDeltaCS = rowDeltaCS.CreateCell(iCols++);
+                celDeltaCS.CellStyle = intCellStyle;
+                celDeltaCS.SetCellValue(thisRoot.DeltaCS2[i]);
             }
 
             Row rowDeltaTotCS = pAggregateSheet.CreateRow(nR++);
@@ -1226,86 +1203,86 @@ namespace ClientUI
                 cel9.SetCellValue(thisRoot.DeltaTotalCS[i]);
             }
 
-            Row rowDeltaAOTotSales = pAggregateSheet.CreateRow(nR++);
+            Row rowTotSales = pAggregateSheet.CreateRow(nR++);
 
             iCols = 0;
 
-            rowDeltaAOTotSales.CreateCell(iCols++).SetCellValue("Total Sales");
+            rowTotSales.CreateCell(iCols++).SetCellValue("Total Sales");
 
             for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
             {
-                var cel3 = rowDeltaAOTotSales.CreateCell(iCols++);
+                var cel3 = rowTotSales.CreateCell(iCols++);
                 cel3.CellStyle = intCellStyle;
                 cel3.SetCellValue(thisRoot.BaselineSales[i]);
                 
                 // The middle column repeats baseline sales. This means "after OMEGA before CVCM"
                 // is reported with sales unchanged from baseline.
-                cel3 = rowDeltaAOTotSales.CreateCell(iCols++);
+                cel3 = rowTotSales.CreateCell(iCols++);
                 cel3.CellStyle = intCellStyle;
                 cel3.SetCellValue(thisRoot.BaselineSales[i]);
                 
-                cel3 = rowDeltaAOTotSales.CreateCell(iCols++);
+                cel3 = rowTotSales.CreateCell(iCols++);
                 cel3.CellStyle = intCellStyle;
                 cel3.SetCellValue(thisRoot.Sales[i]);
             }
 
 
-            Row rowDeltaTotSales = pAggregateSheet.CreateRow(nR++);
+            Row rowRevenue = pAggregateSheet.CreateRow(nR++);
 
             iCols = 0;
 
-            rowDeltaTotSales.CreateCell(iCols++).SetCellValue("Predicted Industry Revenue");
+            rowRevenue.CreateCell(iCols++).SetCellValue("Predicted Industry Revenue");
 
             for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
             {
-                var cel3 = rowDeltaTotSales.CreateCell(iCols++);
+                var cel3 = rowRevenue.CreateCell(iCols++);
                 cel3.CellStyle = intCellStyle;
                 cel3.SetCellValue(thisRoot.BaselineRevenue[i]);
-                cel3 = rowDeltaTotSales.CreateCell(iCols++);
+                cel3 = rowRevenue.CreateCell(iCols++);
                 cel3.CellStyle = intCellStyle;
                 cel3.SetCellValue(thisRoot.OMEGARevenue[i]);
-                cel3 = rowDeltaTotSales.CreateCell(iCols++);
+                cel3 = rowRevenue.CreateCell(iCols++);
                 cel3.CellStyle = intCellStyle;
                 cel3.SetCellValue(thisRoot.Revenue[i]);
             }
 
 
 
-            Row rowRev = pAggregateSheet.CreateRow(nR++);
-
-            iCols = 0;
-
-            rowRev.CreateCell(iCols++).SetCellValue("Predicted Harmonic Average MPG");
-
-            for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
-            {
-                var cel3 = rowRev.CreateCell(iCols++);
-                cel3.CellStyle = decCellStyle;
-                cel3.SetCellValue(thisRoot.BaselineMeanMPG[i]);
-                cel3 = rowRev.CreateCell(iCols++);
-                cel3.CellStyle = decCellStyle;
-                cel3.SetCellValue(thisRoot.OMEGAMeanMPG[i]);
-                cel3 = rowRev.CreateCell(iCols++);
-                cel3.CellStyle = decCellStyle;
-                cel3.SetCellValue(thisRoot.MeanMPG[i]);
-            }
-
-
             Row rowMpg = pAggregateSheet.CreateRow(nR++);
 
             iCols = 0;
 
-            rowMpg.CreateCell(iCols++).SetCellValue("Predicted Average CO2");
+            rowMpg.CreateCell(iCols++).SetCellValue("Predicted Harmonic Average MPG");
 
             for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
             {
                 var cel3 = rowMpg.CreateCell(iCols++);
                 cel3.CellStyle = decCellStyle;
-                cel3.SetCellValue(thisRoot.BaselineMeanCO2[i]);
+                cel3.SetCellValue(thisRoot.BaselineMeanMPG[i]);
                 cel3 = rowMpg.CreateCell(iCols++);
                 cel3.CellStyle = decCellStyle;
-                cel3.SetCellValue(thisRoot.OMEGAMeanCO2[i]);
+                cel3.SetCellValue(thisRoot.OMEGAMeanMPG[i]);
                 cel3 = rowMpg.CreateCell(iCols++);
+                cel3.CellStyle = decCellStyle;
+                cel3.SetCellValue(thisRoot.MeanMPG[i]);
+            }
+
+
+            Row rowCO2 = pAggregateSheet.CreateRow(nR++);
+
+            iCols = 0;
+
+            rowCO2.CreateCell(iCols++).SetCellValue("Predicted Average CO2");
+
+            for (int i = 1; i <= DataAccess.GlobalPar.NumCycles; i++)
+            {
+                var cel3 = rowCO2.CreateCell(iCols++);
+                cel3.CellStyle = decCellStyle;
+                cel3.SetCellValue(thisRoot.BaselineMeanCO2[i]);
+                cel3 = rowCO2.CreateCell(iCols++);
+                cel3.CellStyle = decCellStyle;
+                cel3.SetCellValue(thisRoot.OMEGAMeanCO2[i]);
+                cel3 = rowCO2.CreateCell(iCols++);
                 cel3.CellStyle = decCellStyle;
                 cel3.SetCellValue(thisRoot.MeanCO2[i]);
             }
@@ -1591,15 +1568,11 @@ namespace ClientUI
                 // left in the row are those of the highest index.
                 for (int j = 1; j < pVeh.Sales.Length; j++)
                 {
-                    string pSalesString = "Sales";
-                    
-                    string pBaseSalesString = "BaselineSales";
-                    
                     // Values are rounded to whole vehicles before being stored in the output
                     // table.
-                    pRow[pBaseSalesString] = System.Math.Round(pVeh.BaselineSales[j], 0);
+                    pRow["BaselineSales"] = System.Math.Round(pVeh.BaselineSales[j], 0);
                    
-                    pRow[pSalesString] = System.Math.Round(pVeh.Sales[j], 0);
+                    pRow["Sales"] = System.Math.Round(pVeh.Sales[j], 0);
 
                 }
 
@@ -1741,11 +1714,11 @@ namespace ClientUI
             {
                 // The price is raised by 0.01%. The response is divided by this same fraction, so
                 // a sales change of −0.0003 gives an elasticity of −3.
-                double price = 0.0001;
+                double priceIncrease = 0.0001;
 
                 //change v's variable
 
-                v.RPE[1] = price * v.BaselinePrice[1];
+                v.RPE[1] = priceIncrease * v.BaselinePrice[1];
 
                 //Update variable for all classes
 
@@ -1833,7 +1806,7 @@ namespace ClientUI
                 {
                     // Row i0 is the vehicle whose price was raised, and column j0 is the vehicle
                     // whose sales responded. Both follow the sorted list order, starting at 1.
-                    ElasticityMatrix[i0, j0] = fifth.SalesChange[1] / price;
+                    ElasticityMatrix[i0, j0] = fifth.SalesChange[1] / priceIncrease;
 
                     j0++;
                 }
@@ -1937,7 +1910,7 @@ namespace ClientUI
                 row0.CreateCell(iCols++).SetCellValue(i);
             }
 
-            int d1 = 1;
+            int matrixRow = 1;
 
             foreach (Vehicle pVeh in thisFifthLevel)
             {
@@ -1968,14 +1941,14 @@ namespace ClientUI
                 for (int col = 1; col <= Math.Min(200, thisFifthLevel.Count); col++)
                 {
 
-                    var celPrice1 = row.CreateCell(iCols++);
-                    // d1 advances with the sorted list, so spreadsheet row n shows matrix row n
-                    // for the same vehicle.
-                    celPrice1.SetCellValue(ElasticityMatrix[d1, col]);
-                    celPrice1.CellStyle = decCellStyle6;
+                    var celCrossElasticity = row.CreateCell(iCols++);
+                    // matrixRow advances with the sorted list, so spreadsheet row n shows matrix
+                    // row n for the same vehicle.
+                    celCrossElasticity.SetCellValue(ElasticityMatrix[matrixRow, col]);
+                    celCrossElasticity.CellStyle = decCellStyle6;
                 }
 
-                d1++;
+                matrixRow++;
 
             }
 
@@ -2103,13 +2076,13 @@ namespace ClientUI
 
             foreach (VehClass v in thisFourthLevel)
             {
-                double price = 0.0001;
+                double priceIncrease = 0.0001;
 
                 //change v's variable
 
                 foreach (Vehicle fifth in v.ChildVehicles)
                 {
-                    fifth.RPE[1] = price * fifth.BaselinePrice[1];
+                    fifth.RPE[1] = priceIncrease * fifth.BaselinePrice[1];
                 }
 
                 //Update variable for all classes
@@ -2194,7 +2167,7 @@ namespace ClientUI
 
                     // The row is the class whose prices were raised, and the column is the class
                     // whose sales responded. Both are keyed by ClassId, not by list position.
-                    ElasticityMatrix[v.ClassId, fourth.ClassId]= fourth.SalesChange[1]/price;
+                    ElasticityMatrix[v.ClassId, fourth.ClassId]= fourth.SalesChange[1]/priceIncrease;
                  
                 }
 
@@ -2322,9 +2295,9 @@ namespace ClientUI
                 row.CreateCell(iCols++).SetCellValue(v.ClassId);
                 foreach (VehClass k in thisFourthLevel)
                 {
-                    var celPrice1 = row.CreateCell(iCols++);
-                    celPrice1.SetCellValue(ElasticityMatrix[v.ClassId, k.ClassId]);
-                    celPrice1.CellStyle = decCellStyle6;
+                    var celCrossElasticity = row.CreateCell(iCols++);
+                    celCrossElasticity.SetCellValue(ElasticityMatrix[v.ClassId, k.ClassId]);
+                    celCrossElasticity.CellStyle = decCellStyle6;
 
                 }
 
